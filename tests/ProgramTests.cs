@@ -26,8 +26,8 @@ namespace Tests
             };
             using (Process process = Process.Start(start))
             {
-                string stderr = process.StandardError.ReadToEndAsync().Result;
-                string output = process.StandardOutput.ReadToEnd() + stderr;
+                var stderr = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd() + stderr.Result;
                 process.WaitForExit();
                 return (process.ExitCode, output);
             }
