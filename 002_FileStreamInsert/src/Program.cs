@@ -48,7 +48,7 @@ namespace FileStreamInsert
                     string filePath = reader.GetString(0);
                     
                     // Get the transaction context
-                    byte[] BLOCKTRANSACTIONCONTEXT = reader.GetSqlBytes(1).Buffer;
+                    byte[] transactionContext = reader.GetSqlBytes(1).Buffer;
 
                     // Create the SqlFileStream
                     using (Stream fstream = new SqlFileStream(filePath,
