@@ -35,7 +35,7 @@ namespace FileStreamRead
                         String PhotoPath = rdr.GetString(0);
                         byte[] TransactContext = rdr.GetSqlBytes(1).Buffer;
 
-                        using (Stream PhotoStream = new SqlFileStream(PhotoPath, (byte[])rdr.GetValue(1), FileAccess.Read, FileOptions.SequentialScan, 0))
+                        using (Stream PhotoStream = new SqlFileStream(PhotoPath, TransactContext, FileAccess.Read, FileOptions.SequentialScan, 0))
                         {
                             for (long i = 0; i < PhotoStream.Length; i++)
                             {

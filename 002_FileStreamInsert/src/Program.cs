@@ -52,7 +52,7 @@ namespace FileStreamInsert
 
                     // Create the SqlFileStream
                     using (Stream fstream = new SqlFileStream(filePath,
-                        (byte[])reader.GetValue(1), FileAccess.Write, FileOptions.None,
+                        transactionContext, FileAccess.Write, FileOptions.None,
                         0))
                     {
                         byte[] content = new byte[4096];
